@@ -974,7 +974,7 @@ internal sealed class Raceway : MonoBehaviour
         if (mine != null)
         {
             if (items.RollingUntil > 0f) held = $"<color=#FF7A3D>{items.RollingName()}</color>";
-            else if (items.Held != ItemKind.None) held = $"<size=70%><color=#35D8FF>[Q]</color></size>  {Items.Name(items.Held)}{(items.Charges > 1 ? "  x" + items.Charges : "")}";
+            else if (items.Held != Item.None) held = $"<size=70%><color=#35D8FF>[Q]</color></size>  {Items.Name(items.Held)}{(items.Charges > 1 ? "  x" + items.Charges : "")}";
         }
 
         if (flash != null && t < flashUntil) flashText = $"<color=#FF7A3D>{flash}</color>";
