@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Pigeon.Movement;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
@@ -7,7 +8,8 @@ using UnityEngine.Rendering.Universal;
 namespace HubRaceway.Example;
 
 // The part of the game's hub that the plug-in meets: the level, a floor under the portal's default spot,
-// the local player with their look and camera, and the render pipeline with its features.
+// the local player with their look and camera, the game's manager and its default car, and the render
+// pipeline with its features.
 public sealed class StandInHub
 {
     /// <summary>Where the hub portal stands when no place is set, and the way it faces.</summary>
@@ -17,6 +19,8 @@ public sealed class StandInHub
     public LevelData Level { get; private set; }
     public Player Player { get; private set; }
     public GameObject Floor { get; private set; }
+    /// <summary>The default car's prefab: inactive, spawned by the game manager.</summary>
+    public Vehicle Kart { get; private set; }
 
     /// <summary>The pipeline's features, made once as the game's pipeline asset lives as long as the game.</summary>
     public static List<Feature> Features { get; } = new();
@@ -41,6 +45,14 @@ public sealed class StandInHub
         look.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         look.AddComponent<Camera>();
         look.AddComponent<PlayerLook>();
+
+        new GameObject("GameManager").AddComponent<GameManager>();
+        var global = new GameObject("Global").AddComponent<Global>();
+        var kart = new GameObject("Kart");
+        kart.SetActive(false);
+        kart.AddComponent<Rigidbody>();
+        kart.AddComponent<NetworkObject>().PrefabIdHash = 0x4B415254;
+        global.DefaultVehicle = hub.Kart = kart.AddComponent<Vehicle>();
 
         if (GraphicsSettings.currentRenderPipeline == null)
         {

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using HubRaceway.Example;
+using Pigeon.Movement;
+using TMPro;
 using UnityEngine;
 
 namespace HubRaceway.Tests;
@@ -28,6 +30,32 @@ internal sealed class Host : IDisposable
     }
 
     public Raceway Raceway => UnityEngine.Object.FindFirstObjectByType<Raceway>();
+    public Track Track => Raceway.Track;
+    public Player Player => Hub.Player;
+
+    /// <summary>A part of the raceway by name: the first one built.</summary>
+    public Transform Part(string name) => Raceway.gameObject.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+    /// <summary>What the HUD's line of that name shows.</summary>
+    public string Hud(string line) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(t => t.name == line).text;
+
+    /// <summary>The player's own car, spawned from the default and with the player in its seat.</summary>
+    public Vehicle Drive()
+    {
+        var car = UnityEngine.Object.Instantiate(Hub.Kart, null);
+        car.gameObject.SetActive(true);
+        Player.PersonalVehicle = car;
+        car.DefaultSeat.Interact(Player);
+        return car;
+    }
+
+    /// <summary>The car on the road at a sample, a frame run.</summary>
+    public void Put(Vehicle car, int sample, float across = 0f, float up = 0.5f)
+    {
+        car.Rigidbody.position = Track.At(sample, across, up);
+        car.Rigidbody.rotation = Track.Facing(sample);
+        Frames(1);
+    }
     public int Count(string logged) => Log.ToString().Split('\n').Count(l => l.Contains(logged));
 
     public void Frames(int count)
