@@ -68,6 +68,14 @@ public sealed class StandInHub
         return hub;
     }
 
+    /// <summary>The game's network, raised with this machine as the host.</summary>
+    public static NetworkManager HostGame()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        manager.StartHost();
+        return manager;
+    }
+
     /// <summary>BepInEx's part: the plug-in on a GameObject of the loader's.</summary>
     public static Plugin LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using HubRaceway.Example;
 using Pigeon.Movement;
 using TMPro;
+using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace HubRaceway.Tests;
@@ -18,6 +21,7 @@ internal sealed class Host : IDisposable
     public readonly string Root = Path.Combine(Path.GetTempPath(), "hubraceway-" + Guid.NewGuid().ToString("N"));
     public readonly StandInHub Hub;
     public Plugin Plugin;
+    public NetworkManager Network;
 
     public Host(string config = null)
     {
@@ -34,7 +38,37 @@ internal sealed class Host : IDisposable
     public Player Player => Hub.Player;
 
     /// <summary>A part of the raceway by name: the first one built.</summary>
-    public Transform Part(string name) => Raceway.gameObject.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+    public Transform Part(string name) => Parts(name).First();
+    public IEnumerable<Transform> Parts(string name) => Raceway.gameObject.GetComponentsInChildren<Transform>(true).Where(t => t.name == name);
+
+    /// <summary>The floor of the YOUR CAR pad (0) or the RACE! pad (1).</summary>
+    public Vector3 Pad(int which) => Parts("PadSign").ElementAt(which).position - Vector3.up * 3.6f;
+
+    /// <summary>The game hosted on this machine.</summary>
+    public void Online() => Network = StandInHub.HostGame();
+
+    /// <summary>Another player, connected to the host.</summary>
+    public Player Join(ulong id, string name)
+    {
+        Network.ConnectClient(id);
+        var player = new GameObject(name).AddComponent<Player>();
+        player.OwnerClientId = id;
+        player.Name = name;
+        return player;
+    }
+
+    /// <summary>A message on the raceway's channel from another peer, brought in by the transport.</summary>
+    public void FromPeer(ulong peer, HubRaceway.Net.Write write)
+    {
+        var w = new FastBufferWriter(64, Allocator.Temp, 8192);
+        write(ref w);
+        Network.Transport.Receive("QuadsHubRaceway1", peer, w.ToArray());
+    }
+
+    /// <summary>The messages sent to a peer, each read past its kind byte.</summary>
+    public List<FastBufferReader> SentTo(ulong peer) => Network.Transport.Sent
+        .Where(m => m.Peer == peer && m.Name == "QuadsHubRaceway1")
+        .Select(m => { var r = new FastBufferReader(m.Bytes, Allocator.Temp); r.ReadValueSafe(out byte _); return r; }).ToList();
 
     /// <summary>What the HUD's line of that name shows.</summary>
     public string Hud(string line) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(t => t.name == line).text;
