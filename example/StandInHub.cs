@@ -8,7 +8,7 @@ using UnityEngine.Rendering.Universal;
 namespace HubRaceway.Example;
 
 // The part of the game's hub that the plug-in meets: the level, a floor under the portal's default spot,
-// the local player with their look and camera, the game's manager and its default car, and the render
+// rails near the track, the local player with their look and camera, the game's manager and its default car, and the render
 // pipeline with its features.
 public sealed class StandInHub
 {
@@ -45,6 +45,17 @@ public sealed class StandInHub
         look.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         look.AddComponent<Camera>();
         look.AddComponent<PlayerLook>();
+
+        // A piece of the hub's own, across the road near the start: rails with a material of their own.
+        var rails = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        rails.name = "CableCarRails";
+        rails.transform.SetPositionAndRotation(new Vector3(-60f, 54f, -223f), Quaternion.identity);
+        rails.transform.localScale = new Vector3(3f, 2f, 40f);
+        var metal = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "RailMetal" };
+        metal.SetColor("_BaseColor", new Color(0.5f, 0.5f, 0.55f));
+        metal.SetTexture("_BaseMap", new Texture2D(64, 32, TextureFormat.RGBA32, false) { name = "RailMetal_Albedo" });
+        metal.EnableKeyword("_EMISSION");
+        rails.GetComponent<MeshRenderer>().sharedMaterial = metal;
 
         new GameObject("GameManager").AddComponent<GameManager>();
         var global = new GameObject("Global").AddComponent<Global>();
@@ -89,10 +100,11 @@ public sealed class StandInHub
     /// <summary>Out of the hub: the level goes.</summary>
     public void Leave() => Object.Destroy(Level.gameObject);
 
-    /// <summary>A render feature that counts the passes it adds.</summary>
+    /// <summary>A render feature that notes the camera of each pass it adds.</summary>
     public sealed class Feature : ScriptableRendererFeature
     {
-        public int Passes;
-        public override void AddRenderPasses(Camera camera) => Passes++;
+        public readonly List<string> Cameras = new();
+        public int Passes => Cameras.Count;
+        public override void AddRenderPasses(Camera camera) => Cameras.Add(camera.name);
     }
 }

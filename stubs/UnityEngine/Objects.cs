@@ -93,6 +93,7 @@ namespace UnityEngine
             // A UI or text component turns the object's transform into a RectTransform
             if (c is IRectTransformUser && !(transform is RectTransform)) transform = transform.Replace(new RectTransform { gameObject = this });
             components.Add(c);
+            c.Attached();
             if (c is MonoBehaviour b) Engine.Add(b);
             return c;
         }
@@ -143,6 +144,7 @@ namespace UnityEngine
                 var cc = c.Copy();
                 cc.gameObject = copy;
                 copy.components.Add(cc);
+                cc.Attached();
                 if (cc is MonoBehaviour b) Engine.Add(b);
             }
             foreach (var child in transform.children.ToArray())
@@ -167,6 +169,9 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
         internal Component Copy() => (Component)MemberwiseClone();
+
+        // On an object now, new or copied.
+        internal virtual void Attached() { }
     }
 
     public class Behaviour : Component

@@ -44,6 +44,8 @@ namespace UnityEngine
 
         internal Vector3 Center => transform.TransformPoint(center);
 
+        internal override void Attached() => Physics.boxes.Add(this);
+
         // The box's three half-axes in the world.
         internal (Vector3, Vector3, Vector3) Axes()
         {
@@ -87,6 +89,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Every box collider made, so that a query need not look through every object.
+        internal static readonly List<BoxCollider> boxes = new List<BoxCollider>();
+
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitBackfaces { get; set; }
         public static bool queriesHitTriggers { get; set; } = true;
@@ -148,8 +153,8 @@ namespace UnityEngine
         {
             bool withTriggers = triggers == QueryTriggerInteraction.Collide
                 || triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            return Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None)
-                .Where(b => b.enabled && (layerMask & (1 << b.gameObject.layer)) != 0 && (withTriggers || !b.isTrigger));
+            boxes.RemoveAll(b => b.destroyed);
+            return boxes.Where(b => b.gameObject.activeInHierarchy && b.enabled && (layerMask & (1 << b.gameObject.layer)) != 0 && (withTriggers || !b.isTrigger));
         }
     }
 }
