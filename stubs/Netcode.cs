@@ -28,7 +28,6 @@ namespace Unity.Netcode
             store = new Store { Bytes = new byte[size], Max = Math.Max(size, maxSize) };
         }
 
-        public int Length => store.Length;
         public byte[] ToArray() { var a = new byte[store.Length]; Array.Copy(store.Bytes, a, store.Length); return a; }
         public void Dispose() { }
 
@@ -72,8 +71,6 @@ namespace Unity.Netcode
 
         public FastBufferReader(byte[] bytes, Allocator allocator) { store = new Store { Bytes = bytes }; }
 
-        public int Length => store.Bytes.Length;
-        public int Position => store.Position;
         public void Dispose() { }
 
         int Take(int count)
@@ -184,13 +181,6 @@ namespace Unity.Netcode
             clients.Clear();
         }
 
-        public void Shutdown()
-        {
-            IsListening = IsServer = false;
-            CustomMessagingManager = null;
-            clients.Clear();
-        }
-
         /// <summary>On the host: another peer has joined, or has gone.</summary>
         public void ConnectClient(ulong clientId) => clients.Add(clientId);
         public void DisconnectClient(ulong clientId) => clients.Remove(clientId);
@@ -206,6 +196,5 @@ namespace Unity.Netcode
     {
         public ulong OwnerClientId { get; set; }
         public bool IsOwner => OwnerClientId == (NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening ? NetworkManager.Singleton.LocalClientId : 0);
-        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
     }
 }

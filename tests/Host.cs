@@ -65,6 +65,16 @@ internal sealed class Host : IDisposable
         Network.Transport.Receive("QuadsHubRaceway1", peer, w.ToArray());
     }
 
+    /// <summary>A race message to the host from another peer: 1 join, 2 leave.</summary>
+    public void RaceMessage(ulong peer, byte tag) => FromPeer(peer, (ref FastBufferWriter w) => { w.WriteValueSafe((byte)1); w.WriteValueSafe(tag); });
+
+    /// <summary>Another peer's race progress, as it reaches the host.</summary>
+    public void Progress(ulong peer, short laps, int progress, bool finished, float time) => FromPeer(peer, (ref FastBufferWriter w) =>
+    {
+        w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)3);
+        w.WriteValueSafe(laps); w.WriteValueSafe(progress); w.WriteValueSafe(finished); w.WriteValueSafe(time);
+    });
+
     /// <summary>The messages sent to a peer, each read past its kind byte.</summary>
     public List<FastBufferReader> SentTo(ulong peer) => Network.Transport.Sent
         .Where(m => m.Peer == peer && m.Name == "QuadsHubRaceway1")

@@ -181,21 +181,16 @@ public class ItemTests
         host.Frames(2);
         host.Player.transform.position = host.Pad(1);
         host.Frames(1);
-        host.FromPeer(2, (ref FastBufferWriter w) => { w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)1); });
+        host.RaceMessage(2, 1);
         var car = host.Drive();
         for (int s = 0; s < 28; s++) Engine.Frame(1f);
         Assert.True(host.Raceway.Race.Live);
 
-        void RivalAt(int progress) => host.FromPeer(2, (ref FastBufferWriter w) =>
-        {
-            w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)3);
-            w.WriteValueSafe((short)0); w.WriteValueSafe(progress); w.WriteValueSafe(false); w.WriteValueSafe(0f);
-        });
         var got = new Dictionary<int, List<string>> { [1] = new(), [2] = new() };
         for (int attempt = 0; attempt < 120; attempt++)
         {
             int place = attempt % 2 + 1;
-            RivalAt(place == 1 ? -(1 << 30) + 1 : 1 << 20);
+            host.Progress(2, 0, place == 1 ? -(1 << 30) + 1 : 1 << 20, false, 0f);
             host.Frames(1);
             Assert.Equal(place, host.Raceway.Race.PlaceOf(0));
             got[place].Add(Roll(host, car, attempt, 1.2f));

@@ -48,7 +48,7 @@ public class NetworkTests
         Assert.Equal("<color=#FF7A3D>YOU'RE ALREADY SIGNED UP</color>", host.Hud("Flash"));
 
         // The rival's join comes in through the transport, and the host's state goes back out to them.
-        host.FromPeer(2, (ref FastBufferWriter w) => { w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)1); });
+        host.RaceMessage(2, 1);
         var sent = State(host.SentTo(2).Last());
         Assert.Equal(Phase.SignUp, sent.phase);
         Assert.Equal(new ulong[] { 0, 2 }, sent.ids);
@@ -78,11 +78,7 @@ public class NetworkTests
         Assert.Contains("<color=#FFD24A>1st</color>", host.Hud("Top"));
 
         // The rival's finish ends the race: results for 15 s, then idle.
-        host.FromPeer(2, (ref FastBufferWriter w) =>
-        {
-            w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)3);
-            w.WriteValueSafe((short)1); w.WriteValueSafe(track.Count); w.WriteValueSafe(true); w.WriteValueSafe(99f);
-        });
+        host.Progress(2, 1, track.Count, true, 99f);
         host.Frames(16);
         Assert.Equal(Phase.Results, race.Phase);
         Assert.Equal(Phase.Results, State(host.SentTo(2).Last()).phase);
@@ -112,7 +108,7 @@ public class NetworkTests
         host.Online();
         host.Network.ConnectClient(2);
         host.Frames(1);
-        host.FromPeer(2, (ref FastBufferWriter w) => { w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)1); });
+        host.RaceMessage(2, 1);
         Assert.Equal(Phase.SignUp, host.Raceway.Race.Phase);
         Assert.All(host.Network.Transport.Sent, m => Assert.NotEqual(0ul, m.Peer));
 
@@ -148,7 +144,6 @@ public class NetworkTests
         host.Frames(2);
         var race = host.Raceway.Race;
         var player = host.Player.transform;
-        void Rival(byte tag) => host.FromPeer(2, (ref FastBufferWriter w) => { w.WriteValueSafe((byte)1); w.WriteValueSafe(tag); });
         void Seconds(int count, float each = 1f) { for (int i = 0; i < count; i++) Engine.Frame(each); }
         void SignUpBoth()
         {
@@ -161,18 +156,18 @@ public class NetworkTests
             player.position = host.Pad(1) + Vector3.right * 8f;
             host.Frames(1);
             player.position = host.Pad(1);
-            Rival(1);
+            host.RaceMessage(2, 1);
             host.Frames(1);
         }
 
         // A sign-up that everyone leaves closes; a disconnect drops you from a countdown.
-        Rival(1);
+        host.RaceMessage(2, 1);
         host.Frames(1);
         Assert.Equal(Phase.SignUp, race.Phase);
-        Rival(2);
+        host.RaceMessage(2, 2);
         host.Frames(1);
         Assert.Equal(Phase.Idle, race.Phase);
-        Rival(1);
+        host.RaceMessage(2, 1);
         Seconds(21);
         Assert.Equal(Phase.Countdown, race.Phase);
         player.position = host.Pad(1);
@@ -187,11 +182,7 @@ public class NetworkTests
         SignUpBoth();
         Seconds(28);
         Assert.Equal(Phase.Racing, race.Phase);
-        host.FromPeer(2, (ref FastBufferWriter w) =>
-        {
-            w.WriteValueSafe((byte)1); w.WriteValueSafe((byte)3);
-            w.WriteValueSafe((short)3); w.WriteValueSafe(9000); w.WriteValueSafe(true); w.WriteValueSafe(30f);
-        });
+        host.Progress(2, 3, 9000, true, 30f);
         Seconds(44);
         Assert.Equal(Phase.Racing, race.Phase);
         Seconds(2);

@@ -7,12 +7,11 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum ForceMode { VelocityChange = 2, Acceleration = 5 }
 
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
     }
@@ -73,17 +72,10 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: linearVelocity += force; break;
-                case ForceMode.Acceleration: linearVelocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: linearVelocity += force / mass; break;
-                default: linearVelocity += force * Time.fixedDeltaTime / mass; break;
-            }
+            linearVelocity += mode == ForceMode.VelocityChange ? force : force * Time.fixedDeltaTime;
         }
     }
 
@@ -111,7 +103,6 @@ namespace UnityEngine
                 var (ax, ay, az) = box.Axes();
                 var rel = origin - box.Center;
                 float near = float.NegativeInfinity, far = float.PositiveInfinity;
-                Vector3 normal = Vector3.zero;
                 foreach (var axis in new[] { ax, ay, az })
                 {
                     float half = axis.magnitude;
@@ -120,13 +111,13 @@ namespace UnityEngine
                     if (Math.Abs(d) < 1e-8f) { if (Math.Abs(o) > half) { near = float.PositiveInfinity; break; } continue; }
                     float t1 = (-half - o) / d, t2 = (half - o) / d;
                     if (t1 > t2) (t1, t2) = (t2, t1);
-                    if (t1 > near) { near = t1; normal = d > 0f ? -unit : unit; }
+                    near = Math.Max(near, t1);
                     far = Math.Min(far, t2);
                 }
                 if (near < 0f || near > far || near > best) continue;
                 best = near;
                 found = true;
-                hit = new RaycastHit { point = origin + dir * near, normal = normal, distance = near, collider = box };
+                hit = new RaycastHit { point = origin + dir * near, distance = near, collider = box };
             }
             return found;
         }

@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.Quaternion: rotations in degrees, Euler angles turning about Z, then X,
 // then Y, as Unity's do.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -127,7 +126,5 @@ namespace UnityEngine
                     Mathf.Repeat(ez * Mathf.Rad2Deg, 360f));
             }
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 }

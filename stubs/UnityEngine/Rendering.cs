@@ -49,9 +49,7 @@ namespace UnityEngine
         public void SetTexture(string property, Texture t) => textures[property] = t;
         public Texture GetTexture(string property) => textures.TryGetValue(property, out var t) ? t : null;
         public void SetFloat(string property, float f) => floats[property] = f;
-        public float GetFloat(string property) => floats.TryGetValue(property, out var f) ? f : 0f;
         public void SetTextureOffset(string property, Vector2 offset) => offsets[property] = offset;
-        public Vector2 GetTextureOffset(string property) => offsets.TryGetValue(property, out var o) ? o : Vector2.zero;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
@@ -119,7 +117,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps = true) { }
 
         /// <summary>Reads a block from RenderTexture.active; nothing is ever drawn there, so it comes back black.</summary>
