@@ -1,11 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
+using System.Threading;
 using BepInEx;
 using HubRaceway.Example;
 using UnityEngine;
 
 // The host's part: the loader's folder, a stand-in hub in a hosted game, the plug-in added as BepInEx adds it, frames at
-// 60 a second, then out of the hub so the raceway is taken down.
+// 60 a second of wall time, then out of the hub so the raceway is taken down.
 // Usage: dotnet run --project example -- [BepInEx folder, default ./BepInEx] [seconds, default 5]
 string root = args.Length > 0 ? args[0] : "BepInEx";
 float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 5f;
@@ -16,7 +18,14 @@ StandInHub.HostGame();
 StandInHub.LoadPlugin();
 
 int frames = (int)(seconds * 60f);
-for (int i = 0; i < frames; i++) Engine.Frame(1f / 60f);
+var clock = Stopwatch.StartNew();
+for (int i = 0; i < frames; i++)
+{
+    Engine.Frame(1f / 60f);
+    // The game runs in real time: wait until the clock reaches this frame's time.
+    var wait = TimeSpan.FromSeconds((i + 1) / 60.0) - clock.Elapsed;
+    if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+}
 
 hub.Leave();
 Engine.Frame(1f / 60f);
