@@ -551,8 +551,9 @@ internal sealed class Raceway : MonoBehaviour
         if (Race.Phase is Phase.Idle or Phase.SignUp)
         {
             if (Race.IAmIn) { Flash("YOU'RE ALREADY SIGNED UP"); return; }
+            bool opens = Race.Phase == Phase.Idle;
             Race.Join();
-            Flash(Race.Phase == Phase.Idle ? "RACE SIGN-UPS OPEN!" : "SIGNED UP!");
+            Flash(opens ? "RACE SIGN-UPS OPEN!" : "SIGNED UP!");
             Sound.Play("UI_Directive_Active");
         }
         else Flash("A RACE IS ON: WAIT FOR THE NEXT ONE");

@@ -39,7 +39,7 @@ public class NetworkTests
 
         player.position = host.Pad(1);
         host.Frames(1);
-        Assert.Equal("<color=#FF7A3D>SIGNED UP!</color>", host.Hud("Flash"));
+        Assert.Equal("<color=#FF7A3D>RACE SIGN-UPS OPEN!</color>", host.Hud("Flash"));
         Assert.Equal(Phase.SignUp, race.Phase);
         player.position = host.Pad(1) + Vector3.right * 8f;
         host.Frames(1);
@@ -180,6 +180,7 @@ public class NetworkTests
         // The rival finishes and you don't: results 45 s later, then idle 15 s after.
         host.Network.ConnectClient(2);
         SignUpBoth();
+        Assert.Equal("<color=#FF7A3D>SIGNED UP!</color>", host.Hud("Flash"));
         Seconds(28);
         Assert.Equal(Phase.Racing, race.Phase);
         host.Progress(2, 3, 9000, true, 30f);
