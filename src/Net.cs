@@ -23,7 +23,7 @@ internal static class Net
     public static ServerHandler OnServer;
     public static ClientHandler OnClient;
 
-    private static NetworkManager registeredOn;
+    private static CustomMessagingManager registeredOn;
 
     public static NetworkManager Manager => NetworkManager.Singleton;
 
@@ -39,15 +39,15 @@ internal static class Net
     // channel with it; then the next race would talk to no one
     public static void Ensure()
     {
-        // Registering again on the same manager is skipped; a new manager instance means the old
-        // registration went with the old network.
-        if (!Ready || registeredOn == Manager) return;
+        // Registering again on the same messaging manager is skipped; a new one (a new manager, or
+        // the same manager started again) means the old registration went with the old network.
+        if (!Ready || registeredOn == Manager.CustomMessagingManager) return;
 
         // Drops the handler on any previous manager first, so only one manager ever holds it.
         Unregister();
         Manager.CustomMessagingManager
             .RegisterNamedMessageHandler(Channel, Receive);
-        registeredOn = Manager;
+        registeredOn = Manager.CustomMessagingManager;
     }
 
     public static void Unregister()
@@ -56,8 +56,8 @@ internal static class Net
         // new one.
         try
         {
-            if (registeredOn != null && registeredOn.CustomMessagingManager != null)
-                registeredOn.CustomMessagingManager.UnregisterNamedMessageHandler(Channel);
+            if (registeredOn != null)
+                registeredOn.UnregisterNamedMessageHandler(Channel);
         }
         catch { }
         registeredOn = null;

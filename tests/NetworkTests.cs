@@ -103,9 +103,12 @@ public class NetworkTests
         host.FromPeer(2, (ref FastBufferWriter w) => w.WriteValueSafe((byte)1));
         Assert.Equal(1, host.Count("[Warning:Quad's Hub Raceway] Hub Raceway: a message didn't read"));
 
-        // The game raises its network again: the channel goes with the new manager.
+        // The game raises its network again: the channel goes with the new manager, and with the
+        // same manager started again.
         Object.DestroyImmediate(host.Network.gameObject);
         host.Online();
+        host.Frames(1);
+        host.Network.StartHost();
         host.Network.ConnectClient(2);
         host.Frames(1);
         host.RaceMessage(2, 1);
