@@ -70,6 +70,11 @@ internal sealed class Items
     /// value turns null once its 60 s self-destruct runs.
     /// </summary>
     private readonly Dictionary<int, GameObject> hazards = new();
+    /// <summary>
+    /// Slicks this car has already hit, so it is spun and sends FxOilGone once while the echo is
+    /// on its way.
+    /// </summary>
+    private readonly HashSet<int> slicksHit = new();
     private readonly List<Shot> shots = new();
     /// <summary>
     /// One cooldown shared by floor and ceiling pads, so standing on a pad boosts once per 1.2 s
@@ -222,9 +227,10 @@ internal sealed class Items
         var dead = new List<int>();
         foreach (var h in hazards)
         {
-            if (!h.Value) continue;
+            if (!h.Value || slicksHit.Contains(h.Key)) continue;
             if ((h.Value.transform.position - mp).sqrMagnitude > 3.4f * 3.4f) continue;
             dead.Add(h.Key);
+            slicksHit.Add(h.Key);
             if (car.Shielded) raceway.Flash("BLOCKED!");
             else { Hit(mine, "SPUN OUT!"); Sound.Play("Play_Disc_Impact"); }
         }
@@ -428,11 +434,14 @@ internal sealed class Items
                     if (gone != null) { fx.Debris(gone.transform.position, builder.Oil, 8, 8f, 0.5f); Object.Destroy(gone); }
                     hazards.Remove(id);
                 }
+                slicksHit.Remove(id);
                 break;
 
             case FxZap:
                 GameObject shot = builder.Copy(PrimitiveType.Sphere, "Zap");
                 shot.transform.position = pos + dir * 4f + Vector3.up;
+                // Faces the fire direction, which a shot with no target keeps flying along.
+                shot.transform.rotation = Quaternion.LookRotation(dir);
                 shot.transform.localScale = Vector3.one * 2f;
                 shot.GetComponent<MeshRenderer>().sharedMaterial = builder.Chase[1];
                 var trail = shot.AddComponent<TrailRenderer>();
@@ -552,13 +561,14 @@ internal sealed class Items
     }
 
     /// <summary>
-    /// Destroys any live slicks and shots and empties both lists.
+    /// Destroys any live slicks and shots and empties their lists.
     /// </summary>
     public void Clear()
     {
         // Never leave the hazards behind for whoever races next.
         foreach (var h in hazards) if (h.Value != null) UnityEngine.Object.Destroy(h.Value);
         hazards.Clear();
+        slicksHit.Clear();
         foreach (Shot s in shots) if (s.Go != null) UnityEngine.Object.Destroy(s.Go);
         shots.Clear();
     }

@@ -170,6 +170,28 @@ public class ItemTests
         int frames = 0;
         while (host.Hud("Flash") != "<color=#FF7A3D>ZAPPED!</color>" && frames++ < 60) host.Frames(1);
         Assert.InRange(frames, 10, 59);
+
+        // A zap with no one to home in on flies the way it was fired.
+        Vector3 from = car.Rigidbody.position + Vector3.up * 40f;
+        FromRival(host, 3, 0, ulong.MaxValue, from, Vector3.right);
+        host.Frames(10);
+        var zap = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name == "Zap");
+        Assert.True(Vector3.Dot((zap.position - from - Vector3.up).normalized, Vector3.right) > 0.99f);
+
+        // As a client, a slick stays until the host's echo: it spins you and is reported once.
+        Object.DestroyImmediate(host.Network.gameObject);
+        host.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        host.Network.StartClient(3);
+        host.Player.OwnerClientId = car.OwnerClientId = 3;
+        host.Frames(4 * 60);
+        host.FromPeer(0, (ref FastBufferWriter w) =>
+        {
+            w.WriteValueSafe((byte)0); w.WriteValueSafe((byte)20); w.WriteValueSafe((byte)1); w.WriteValueSafe(2ul);
+            w.WriteValueSafe(78); w.WriteValueSafe(0ul); w.WriteValueSafe(car.Rigidbody.position); w.WriteValueSafe(Vector3.up);
+        });
+        host.Frames(5);
+        var kinds = host.SentTo(0).Select(r => { r.ReadValueSafe(out byte tag); r.ReadValueSafe(out byte kind); return kind; });
+        Assert.Equal(new byte[] { 2, 7 }, kinds.OrderBy(k => k));
     }
 
     [Fact]
