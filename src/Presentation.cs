@@ -140,11 +140,12 @@ namespace HubRaceway
                 // Each ring gets its own tilt and speed, so the three never line up.
                 Quaternion axis = Quaternion.Euler(k * 60f, k * 45f, 0f);
                 float speed = 160f + k * 70f;
+                float phase = k;
                 Live l = new Live { Go = go, Born = Time.time, Life = seconds };
                 l.Tick = delegate(Live x, float t)
                 {
                     x.Go.transform.localRotation = axis * Quaternion.Euler(0f, (Time.time - x.Born) * speed, 0f) * Quaternion.Euler(90f, 0f, 0f);
-                    float pulse = 1f + 0.06f * Mathf.Sin(Time.time * 18f + k);
+                    float pulse = 1f + 0.06f * Mathf.Sin(Time.time * 18f + phase);
                     // Full size until 85% of the life, then shrinks linearly; the floor of 0.05
                     // stops the scale reaching zero.
                     float fade = t > 0.85f ? (1f - t) / 0.15f : 1f;
