@@ -1049,6 +1049,10 @@ internal sealed class Raceway : MonoBehaviour
         {
             hubParts.Root.SetPositionAndRotation(hubPortal, hubPortalFacing);
         }
+        // The paddock portal's view follows, just behind the hub portal as Build places it.
+        if (hubView)
+            hubView.transform.SetPositionAndRotation(hubPortal + Vector3.up * 3.5f + hubPortalFacing * Vector3.back * 1.5f,
+                hubPortalFacing * Quaternion.Euler(8f, 180f, 0f));
 
         // Hold off teleporting for a moment after the move.
         teleportCooldownUntil = Time.time + 2f;
