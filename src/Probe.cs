@@ -214,55 +214,62 @@ internal static class Probe
         RenderTexture target = new RenderTexture(1920, 1080, 24) { antiAliasing = 4 };
         Texture2D grab = new Texture2D(1920, 1080, TextureFormat.RGB24, false);
         cam.targetTexture = target;
-        foreach (string entry in lines)
+        try
         {
-            if (entry.StartsWith("# hide "))
+            foreach (string entry in lines)
             {
-                // Everything after "# hide " is split on commas without trimming, so "a, b" keeps
-                // the leading space in " b". It stays in force for all later shots.
-                HideInPhotos = entry.Substring(7).Split(',');
-                continue;
-            }
-            Shot shot = new Shot { Fields = entry.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries) };
-            // Lines with fewer than six fields are skipped, so a name with five numbers is
-            // required; a line like "#cam 1 2 3 4 5" is skipped by its first field.
-            if (shot.Fields.Length < 6 || shot.Fields[0].StartsWith("#")) continue;
-            // Euler takes pitch before yaw, so field 5 is pitch about x and field 4 is yaw about
-            // y.
-            holder.transform.SetPositionAndRotation(new Vector3(Number(1, ref shot), Number(2, ref shot), Number(3, ref shot)), Quaternion.Euler(Number(5, ref shot), Number(4, ref shot), 0f));
-            cam.fieldOfView = shot.Fields.Length > 6 ? Number(6, ref shot) : 70f;
-            // Waiting for the end of the frame lets the pose and field of view settle before the
-            // manual render.
-            yield return new WaitForEndOfFrame();
-            List<UnityEngine.Object> system = new();
-            foreach (UnityEngine.Object feature in Features())
-            {
-                // Matching here is by substring, unlike RenderWithout, which needs the whole name
-                // or type name.
-                if (IsActive(feature) && HideInPhotos.Any(h => h.Length > 0 && (feature.name.Contains(h) || feature.GetType().Name.Contains(h))))
+                if (entry.StartsWith("# hide "))
                 {
-                    SetActive(feature, false);
-                    system.Add(feature);
+                    // Everything after "# hide " is split on commas without trimming, so "a, b" keeps
+                    // the leading space in " b". It stays in force for all later shots.
+                    HideInPhotos = entry.Substring(7).Split(',');
+                    continue;
                 }
+                Shot shot = new Shot { Fields = entry.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries) };
+                // Lines with fewer than six fields are skipped, so a name with five numbers is
+                // required; a line like "#cam 1 2 3 4 5" is skipped by its first field.
+                if (shot.Fields.Length < 6 || shot.Fields[0].StartsWith("#")) continue;
+                // Euler takes pitch before yaw, so field 5 is pitch about x and field 4 is yaw about
+                // y.
+                holder.transform.SetPositionAndRotation(new Vector3(Number(1, ref shot), Number(2, ref shot), Number(3, ref shot)), Quaternion.Euler(Number(5, ref shot), Number(4, ref shot), 0f));
+                cam.fieldOfView = shot.Fields.Length > 6 ? Number(6, ref shot) : 70f;
+                // Waiting for the end of the frame lets the pose and field of view settle before the
+                // manual render.
+                yield return new WaitForEndOfFrame();
+                List<UnityEngine.Object> system = new();
+                foreach (UnityEngine.Object feature in Features())
+                {
+                    // Matching here is by substring, unlike RenderWithout, which needs the whole name
+                    // or type name.
+                    if (IsActive(feature) && HideInPhotos.Any(h => h.Length > 0 && (feature.name.Contains(h) || feature.GetType().Name.Contains(h))))
+                    {
+                        SetActive(feature, false);
+                        system.Add(feature);
+                    }
+                }
+                // Features are switched back on even if rendering throws, so a failed photo leaves the
+                // pipeline as it was.
+                try { cam.Render(); }
+                finally { foreach (UnityEngine.Object feature in system) SetActive(feature, true); }
+                // The active render texture is restored after the read so later drawing targets what
+                // it did before.
+                RenderTexture previous = RenderTexture.active;
+                RenderTexture.active = target;
+                grab.ReadPixels(new Rect(0, 0, 1920, 1080), 0, 0);
+                grab.Apply(false);
+                RenderTexture.active = previous;
+                File.WriteAllBytes(Path.Combine(directory, shot.Fields[0] + ".png"), grab.EncodeToPNG());
+                Plugin.Log.LogInfo($"Hub Raceway: photo {shot.Fields[0]}");
             }
-            // Features are switched back on even if rendering throws, so a failed photo leaves the
-            // pipeline as it was.
-            try { cam.Render(); }
-            finally { foreach (UnityEngine.Object feature in system) SetActive(feature, true); }
-            // The active render texture is restored after the read so later drawing targets what
-            // it did before.
-            RenderTexture previous = RenderTexture.active;
-            RenderTexture.active = target;
-            grab.ReadPixels(new Rect(0, 0, 1920, 1080), 0, 0);
-            grab.Apply(false);
-            RenderTexture.active = previous;
-            File.WriteAllBytes(Path.Combine(directory, shot.Fields[0] + ".png"), grab.EncodeToPNG());
-            Plugin.Log.LogInfo($"Hub Raceway: photo {shot.Fields[0]}");
         }
-        cam.targetTexture = null;
-        UnityEngine.Object.Destroy(target);
-        UnityEngine.Object.Destroy(grab);
-        UnityEngine.Object.Destroy(holder);
+        finally
+        {
+            // Released even when a shot line doesn't read, which ends the photos early.
+            cam.targetTexture = null;
+            UnityEngine.Object.Destroy(target);
+            UnityEngine.Object.Destroy(grab);
+            UnityEngine.Object.Destroy(holder);
+        }
         Plugin.Log.LogInfo("Hub Raceway: photos done");
     }
 
