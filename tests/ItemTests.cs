@@ -183,7 +183,7 @@ public class ItemTests
         host.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         host.Network.StartClient(3);
         host.Player.OwnerClientId = car.OwnerClientId = 3;
-        host.Frames(4 * 60);
+        host.Frames(1);
         host.FromPeer(0, (ref FastBufferWriter w) =>
         {
             w.WriteValueSafe((byte)0); w.WriteValueSafe((byte)20); w.WriteValueSafe((byte)1); w.WriteValueSafe(2ul);
