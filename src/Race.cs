@@ -48,15 +48,15 @@ internal sealed class Race
     // A countdown that has run out counts as racing before the host's state arrives.
     public bool Live => Phase == Phase.Racing || (Phase == Phase.Countdown && Time.time >= PhaseEnds);
 
-    public void Join()  => Net.ToServer((ref FastBufferWriter w) => w.WriteValueSafe((byte)MsgJoin));
-    public void Leave() => Net.ToServer((ref FastBufferWriter w) => w.WriteValueSafe((byte)MsgLeave));
+    public void Join()  => Net.ToServer((ref FastBufferWriter w) => w.WriteValueSafe(MsgJoin));
+    public void Leave() => Net.ToServer((ref FastBufferWriter w) => w.WriteValueSafe(MsgLeave));
 
     // send laps+progress
     public void SendProgress(short laps, int progress, bool finished, float time)
     {
         Net.ToServer((ref FastBufferWriter w) =>
         {
-            w.WriteValueSafe((byte)MsgProgress);
+            w.WriteValueSafe(MsgProgress);
             w.WriteValueSafe(laps);
             w.WriteValueSafe(progress);
             w.WriteValueSafe(finished);
@@ -191,7 +191,7 @@ internal sealed class Race
         byte laps = Laps;
         var w = new Net.Write((ref FastBufferWriter ww) =>
         {
-            ww.WriteValueSafe((byte)MsgState);
+            ww.WriteValueSafe(MsgState);
             ww.WriteValueSafe((byte)phase);
             ww.WriteValueSafe(left);
             ww.WriteValueSafe(elapsed);
