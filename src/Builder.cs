@@ -251,7 +251,7 @@ sealed class Builder
     public void BuildTrack()
     {
         // width is the half-width: the road runs from −14 to 14 m.
-        float width = 14f, wall = WallThickness, height = WallHeight, slab = SlabDepth;
+        float width = Track.HalfWidth, wall = WallThickness, height = WallHeight, slab = SlabDepth;
         // A whole number of road tiles fits in one lap, so the texture lines up where the lap
         // wraps. For example, a 1010 m lap gives round(63.125) = 63 tiles of about 16.03 m.
         roadTile = track.Length / Mathf.Round(track.Length / 16f);
@@ -359,7 +359,7 @@ sealed class Builder
     {
         int from = TunnelFrom, to = TunnelTo;
         if (from < 0) return;
-        float widthInside = 15f, tubeHeight = 18f, gap = WallThickness;
+        float widthInside = Track.TubeHalfWidth, tubeHeight = Track.TubeHeight, gap = WallThickness;
         // There is one outline per sample, both ends included, since Sweep joins each outline to
         // the next.
         int count = to - from + 1;

@@ -142,7 +142,7 @@ internal sealed class Items
                 int idx = track.TunnelFrom + Mathf.RoundToInt((track.TunnelTo - track.TunnelFrom) * f);
                 ceilingPads.Add(idx);
                 // upside down on the ceiling, pads staring back down — that's the only hint
-                builder.Batch(builder.BoostPad).Quad(track.At(idx, 0f, 18f - 0.04f), -track.Right[idx], track.Fwd[idx], 10f, 16f, false);
+                builder.Batch(builder.BoostPad).Quad(track.At(idx, 0f, Track.TubeHeight - 0.04f), -track.Right[idx], track.Fwd[idx], 10f, 16f, false);
             }
         }
         builder.FlushBatches();

@@ -73,7 +73,7 @@ internal static class Probe
         {
             // Tunnel sections get a taller and wider box than open track.
             float width = track.InTunnel(i) ? 19f : 9f;
-            float reach = (track.InTunnel(i) ? 15f : 14f) + 1.5f;
+            float reach = (track.InTunnel(i) ? Track.TubeHalfWidth : Track.HalfWidth) + 1.5f;
             // The box is lifted so its bottom sits one unit below the track line.
             Vector3 centre = track.At(i, 0f, width / 2f - 1f);
             Vector3 halfExtents = new Vector3(reach, width / 2f, track.Step);

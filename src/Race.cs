@@ -148,7 +148,7 @@ internal sealed class Race
                     hostEnds = Time.time + SignUpSeconds;
                     hostEntrants.Clear();
                 }
-                if (hostPhase == Phase.SignUp && who == null && hostEntrants.Count < 8)
+                if (hostPhase == Phase.SignUp && who == null && hostEntrants.Count < Builder.GridSlots)
                 {
                     Player p = GameManager.GetPlayer(sender);
                     hostEntrants.Add(new Entrant
@@ -177,7 +177,7 @@ internal sealed class Race
 
     byte FreeSlot()
     {
-        for (byte s = 0; s < 8; s++) if (!hostEntrants.Exists(e => e.Slot == s)) return s;
+        for (byte s = 0; s < Builder.GridSlots; s++) if (!hostEntrants.Exists(e => e.Slot == s)) return s;
         return 0;
     }
 
