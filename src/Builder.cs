@@ -11,7 +11,7 @@ namespace HubRaceway;
 /// </summary>
 sealed class Builder
 {
-    public const float WallHeight = 0.8f * 2f;
+    public const float WallHeight = 1.6f;
     public const float WallThickness = 0.8f;
     public const float SlabDepth = 1.5f;
 
@@ -26,7 +26,7 @@ sealed class Builder
     public int PaddockFrom, PaddockTo;
     float roadTile;
     public Vector3 PaddockCenter, PaddockAcross, PaddockForward;
-    public const float DaisHeight = 0.4f, FenceHeight = SlabDepth * 4, PaddockDepth = 44f;
+    public const float DaisHeight = 0.4f, FenceHeight = 6f, PaddockDepth = 44f;
     public const int GridSlots = 8;
 
     public static readonly Color Orange = new Color(1f, 0.36f, 0.12f);
@@ -75,11 +75,11 @@ sealed class Builder
         Metal = MakeMaterial(new Color(0.32f, 0.33f, 0.36f), null, 0.55f);
         Glow = MakeMaterial(Orange, null, 0.5f, Orange * 1.1f);
         EdgeGlow = MakeMaterial(Cyan, null, 0.5f, Cyan * 1.3f);
-        Lamp = MakeMaterial(new Color(1f, 0.92f, 0.75f), null, 0.5f, new Color(1f, 0.85f, 0.6f) * WallHeight);
+        Lamp = MakeMaterial(new Color(1f, 0.92f, 0.75f), null, 0.5f, new Color(1f, 0.85f, 0.6f) * 1.6f);
         Checker = MakeMaterial(Color.white, CheckerTexture(), 0.2f);
         Paint = MakeMaterial(new Color(0.95f, 0.95f, 0.95f), null, 0.2f, new Color(0.5f, 0.5f, 0.5f));
         Chevron = MakeMaterial(Color.white, ChevronTexture(), 0.3f, Color.white * 0.9f, emissionMap: true);
-        BoostPad = MakeMaterial(Color.white, BoostTexture(), DaisHeight, Color.white * 1.4f, emissionMap: true);
+        BoostPad = MakeMaterial(Color.white, BoostTexture(), 0.4f, Color.white * 1.4f, emissionMap: true);
         ItemBox = MakeMaterial(Magenta, null, 0.8f, Magenta);
         var colours = new[] { Cyan, Magenta, Orange };
         for (int k = 0; k < 3; k++) Chase[k] = MakeMaterial(colours[k], null, 0.5f, colours[k]);
@@ -372,7 +372,7 @@ sealed class Builder
             float toRoof = track.TubeRound(from + k);
             // The flat floor narrows by the corner radius, at least 0.6 m, so its glow strips stay
             // off the curve.
-            float width = widthInside - Mathf.Max(toRoof, WallThickness * 0.75f);
+            float width = widthInside - Mathf.Max(toRoof, 0.6f);
             outline[k] = Rounded(widthInside, 0f, tubeHeight, toRoof);
             shell[k] = Rounded(widthInside + gap, -gap, tubeHeight + gap, toRoof + gap);
             bounds[k] = new List<Vector2> { new Vector2(-width + 0.25f, 0.03f), new Vector2(-width + 0.55f, 0.03f) };
@@ -408,7 +408,7 @@ sealed class Builder
             Ring(Batch(Chase[index % 3]), i, Rounded(widthInside - 0.03f, 0.03f, tubeHeight - 0.03f, toRoof), Rounded(widthInside - 0.03f - 0.15f, 0.18f, tubeHeight - 0.03f - 0.15f, Mathf.Max(toRoof - 0.15f, 0f)), 0.7f);
         }
         foreach (int end in new[] { from, to - 1 })
-            Ring(Batch(HubGlow), end, Rounded(widthInside + gap + 1.2f, -gap - 1.2f, tubeHeight + gap + 1.2f, 0f), Rounded(widthInside - 0.3f, 0.3f, tubeHeight - 0.3f, 0f), WallHeight);
+            Ring(Batch(HubGlow), end, Rounded(widthInside + gap + 1.2f, -gap - 1.2f, tubeHeight + gap + 1.2f, 0f), Rounded(widthInside - 0.3f, 0.3f, tubeHeight - 0.3f, 0f), 1.6f);
     }
 
     /// <summary>A rounded rectangle: straight sides and bottom, arcs at the corners.</summary>
@@ -475,8 +475,8 @@ sealed class Builder
             // carriageway.
             var inward = track.Right[i] * -side;
             poles.Box(track.At(i, offset, 5.6f), facing, new Vector3(0.35f, 8f, 0.35f));
-            poles.Box(track.At(i, offset, 9.6f) + inward * WallHeight, facing, new Vector3(3.6f, 0.3f, 0.35f));
-            tubes.Box(track.At(i, offset, 9.35f) + inward * 3f, facing, new Vector3(SlabDepth, 0.25f, 0.7f));
+            poles.Box(track.At(i, offset, 9.6f) + inward * 1.6f, facing, new Vector3(3.6f, 0.3f, 0.35f));
+            tubes.Box(track.At(i, offset, 9.35f) + inward * 3f, facing, new Vector3(1.5f, 0.25f, 0.7f));
         }
     }
 
@@ -611,27 +611,27 @@ sealed class Builder
         var glow3 = Batch(HubGlow);
         // The low walls close the far side and both ends. The near side has only bollards every 5
         // m.
-        solid.Box(P(0f, 0.55f, deep - DaisHeight), facing, new Vector3(length, 1.1f, WallThickness));
-        glow3.Box(P(0f, 1.13f, deep - DaisHeight), facing, new Vector3(length, 0.06f, DaisHeight));
+        solid.Box(P(0f, 0.55f, deep - 0.4f), facing, new Vector3(length, 1.1f, WallThickness));
+        glow3.Box(P(0f, 1.13f, deep - 0.4f), facing, new Vector3(length, 0.06f, 0.4f));
         for (int i = -1; i <= 1; i += 2)
         {
-            solid.Box(P(i * (wide - DaisHeight), 0.55f, 0f), facing, new Vector3(WallThickness, 1.1f, PaddockDepth));
-            glow3.Box(P(i * (wide - DaisHeight), 1.13f, 0f), facing, new Vector3(DaisHeight, 0.06f, PaddockDepth));
+            solid.Box(P(i * (wide - 0.4f), 0.55f, 0f), facing, new Vector3(WallThickness, 1.1f, PaddockDepth));
+            glow3.Box(P(i * (wide - 0.4f), 1.13f, 0f), facing, new Vector3(0.4f, 0.06f, PaddockDepth));
         }
         for (float x = -wide + 3; x <= wide - 3; x += 5)
         {
             SolidBatch(Pipe).Box(P(x, 0.45f, -deep + 0.6f), facing, new Vector3(0.35f, 0.9f, 0.35f));
-            Batch(HubGlow).Box(P(x, 0.93f, -deep + 0.6f), facing, new Vector3(DaisHeight, 0.08f, DaisHeight));
+            Batch(HubGlow).Box(P(x, 0.93f, -deep + 0.6f), facing, new Vector3(0.4f, 0.08f, 0.4f));
         }
         for (int i = -1; i <= 1; i += 2)
             for (int j = -1; j <= 1; j += 2)
             {
                 // The masts stand 1.5 m in from each corner. Their lamp arms point in toward the
                 // paddock.
-                var corner = P(i * (wide - SlabDepth), 0f, j * (deep - SlabDepth));
+                var corner = P(i * (wide - 1.5f), 0f, j * (deep - 1.5f));
                 SolidBatch(Pipe).Box(corner + Vector3.up * 6f, facing, new Vector3(0.45f, 12f, 0.45f));
                 Batch(Pipe).Box(corner + Vector3.up * 11.6f - across * (j * 1.2f), facing, new Vector3(0.3f, 0.3f, 2.8f));
-                Batch(Lamp).Box(corner + Vector3.up * 11.35f - across * (j * 2.3f), facing, new Vector3(WallHeight, 0.2f, WallHeight));
+                Batch(Lamp).Box(corner + Vector3.up * 11.35f - across * (j * 2.3f), facing, new Vector3(1.6f, 0.2f, 1.6f));
             }
 
         // Three stations along the paddock: a dais (none for the middle one), a ring of posts and a frame behind.
@@ -718,7 +718,7 @@ sealed class Builder
         float across = k == 0 ? 7f : 6f;
         var spot = Station(k) + PaddockAcross * across + Vector3.up * 9.6f;
         var facing = Quaternion.LookRotation(PaddockAcross);
-        Batch(Dark).Box(spot, facing, new Vector3(11f, 2.2f, DaisHeight));
+        Batch(Dark).Box(spot, facing, new Vector3(11f, 2.2f, 0.4f));
         Batch(line).Box(spot - Vector3.up * 1.15f - PaddockAcross * 0.05f, facing, new Vector3(11f, 0.14f, 0.45f));
         Text(text, spot - PaddockAcross * 0.25f, Quaternion.LookRotation(-PaddockAcross), 1.3f);
     }
@@ -730,7 +730,7 @@ sealed class Builder
         // The torus is modelled in the XY plane. Turning it 90° about X lays it flat. Scaling its
         // unit radius by radius sets the ring size, and z = 0.4 flattens the tube.
         ring.transform.SetPositionAndRotation(at + Vector3.up * 0.04f, Quaternion.Euler(90f, 0f, 0f));
-        ring.transform.localScale = new Vector3(radius, radius, DaisHeight);
+        ring.transform.localScale = new Vector3(radius, radius, 0.4f);
         ring.AddComponent<MeshFilter>().sharedMesh = Torus(1f, 0.08f, 48, 6);
         ring.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
@@ -784,11 +784,11 @@ sealed class Builder
             text.fontSizeMax = 7f;
             return text;
         }
-        panel.Box(centre, facing, new Vector3(width, height, DaisHeight));
+        panel.Box(centre, facing, new Vector3(width, height, 0.4f));
         glow.Box(centre + Vector3.up * (height / 2f + 0.1f), facing, new Vector3(width, 0.2f, 0.45f));
         glow.Box(centre - Vector3.up * (height / 2f + 0.1f), facing, new Vector3(width, 0.2f, 0.45f));
         for (int i = -1; i <= 1; i += 2)
-            posts.Box(floor + facing * new Vector3(i * (width / 2f - 0.5f), (height + 2.5f) / 2f, 0f), facing, new Vector3(DaisHeight, height + 2.5f, DaisHeight));
+            posts.Box(floor + facing * new Vector3(i * (width / 2f - 0.5f), (height + 2.5f) / 2f, 0f), facing, new Vector3(0.4f, height + 2.5f, 0.4f));
         // Face(+1) becomes the rear text and Face(−1) the returned front one. Each sits 0.25 m out
         // from the centre of the 0.4 m panel.
         back = Face(1f);
@@ -831,7 +831,7 @@ sealed class Builder
             // The sign centre is 1.4·s above the top of the frame (centre.y + radius + 2·tube).
             // Its 2.4·s board therefore clears the frame by 0.2·s.
             var sign = floor + facing * new Vector3(0f, centre.y + radius + tube * 2f + 1.4f * s, 0f);
-            Batch(Dark).Box(sign, facing, new Vector3(radius * 2.3f, 2.4f * s, DaisHeight));
+            Batch(Dark).Box(sign, facing, new Vector3(radius * 2.3f, 2.4f * s, 0.4f));
             Batch(HubGlow).Box(sign + facing * new Vector3(0f, -1.25f * s, 0f), facing, new Vector3(radius * 2.3f, 0.12f, 0.45f));
             foreach (float side in new[] { -1f, 1f })
             {

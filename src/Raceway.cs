@@ -424,7 +424,7 @@ internal sealed class Raceway : MonoBehaviour
         else
         {
             MovePlayer(player, builder.Arrival + Vector3.up * 0.3f, builder.PaddockAcross);
-            fx.Wave(builder.Arrival + Vector3.up * 0.2f, Vector3.up, builder.HubGlow, 0.5f, 6f, PortalScale);
+            fx.Wave(builder.Arrival + Vector3.up * 0.2f, Vector3.up, builder.HubGlow, 0.5f, 6f, 0.6f);
         }
         // Practice is reset on every teleport, so the move can't close a lap.
         practice.Reset();
