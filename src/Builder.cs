@@ -285,25 +285,24 @@ sealed class Builder
         foreach (int side in new[] { -1, 1 })
             foreach (var (from, to) in WallRuns(side))
             {
-                float sig = side;
                 // The left wall runs from top to bottom and the right wall from bottom to top, so
                 // both faces point at the road. On both sides u = 0 at the road and 1 at the top,
                 // so the red band (u < 10/32) sits low on either wall.
                 if (side < 0) panels.Strip(track, new Vector2(-width, height), new Vector2(-width, 0f), 1f, 0f, 1f / 6f, from, to);
                 else panels.Strip(track, new Vector2(width, 0f), new Vector2(width, height), 0f, 1f, 1f / 6f, from, to);
-                caps.Strip(track, new Vector2(sig * (side < 0 ? width + wall : width), height), new Vector2(sig * (side < 0 ? width : width + wall), height), 0f, 1f, 0.1f, from, to);
+                caps.Strip(track, new Vector2(side * (side < 0 ? width + wall : width), height), new Vector2(side * (side < 0 ? width : width + wall), height), 0f, 1f, 0.1f, from, to);
                 // The outer wall face runs in opposite directions on the two sides so that it
                 // faces outward on each.
-                caps.Strip(track, new Vector2(sig * (width + wall), side < 0 ? -slab : height), new Vector2(sig * (width + wall), side < 0 ? height : -slab), 0f, 1f, 0.1f, from, to);
+                caps.Strip(track, new Vector2(side * (width + wall), side < 0 ? -slab : height), new Vector2(side * (width + wall), side < 0 ? height : -slab), 0f, 1f, 0.1f, from, to);
                 // A glow strip along the top of the wall.
-                float x0 = sig * (width + wall * 0.5f - 0.18f), x1 = sig * (width + wall * 0.5f + 0.18f);
+                float x0 = side * (width + wall * 0.5f - 0.18f), x1 = side * (width + wall * 0.5f + 0.18f);
                 // Min and Max keep a left-to-right order, so the glow faces up on both sides.
                 undercaps.Strip(track, new Vector2(Mathf.Min(x0, x1), height + 0.04f), new Vector2(Mathf.Max(x0, x1), height + 0.04f), 0f, 1f, 0.1f, from, to);
                 // The fence is a collider with no renderer (null material). It is swept twice with
                 // opposite winding so it has a face toward each side. It reaches FenceHeight = 6 m
                 // above the 1.6 m wall.
-                fence.Strip(track, new Vector2(sig * width, height), new Vector2(sig * width, height + FenceHeight), 0f, 1f, 0.1f, from, to);
-                fence.Strip(track, new Vector2(sig * width, height + FenceHeight), new Vector2(sig * width, height), 0f, 1f, 0.1f, from, to);
+                fence.Strip(track, new Vector2(side * width, height), new Vector2(side * width, height + FenceHeight), 0f, 1f, 0.1f, from, to);
+                fence.Strip(track, new Vector2(side * width, height + FenceHeight), new Vector2(side * width, height), 0f, 1f, 0.1f, from, to);
             }
         Spawn("WallFaces", panels, WallFace, true, SurfaceMaterial.Metal);
         Spawn("Walls", caps, Concrete, true, SurfaceMaterial.Metal);
@@ -608,15 +607,15 @@ sealed class Builder
         Text("QUAD'S HUB RACEWAY", P(0f, 0.04f, -deep + 5.5f), Quaternion.LookRotation(Vector3.up, across), 3.2f).GetComponent<TextMeshPro>().color = new Color(0.75f, 0.12f, 0.1f, 0.85f);
 
         var solid = SolidBatch(Concrete);
-        var glow3 = Batch(HubGlow);
+        var wallGlow = Batch(HubGlow);
         // The low walls close the far side and both ends. The near side has only bollards every 5
         // m.
         solid.Box(P(0f, 0.55f, deep - 0.4f), facing, new Vector3(length, 1.1f, WallThickness));
-        glow3.Box(P(0f, 1.13f, deep - 0.4f), facing, new Vector3(length, 0.06f, 0.4f));
+        wallGlow.Box(P(0f, 1.13f, deep - 0.4f), facing, new Vector3(length, 0.06f, 0.4f));
         for (int i = -1; i <= 1; i += 2)
         {
             solid.Box(P(i * (wide - 0.4f), 0.55f, 0f), facing, new Vector3(WallThickness, 1.1f, PaddockDepth));
-            glow3.Box(P(i * (wide - 0.4f), 1.13f, 0f), facing, new Vector3(0.4f, 0.06f, PaddockDepth));
+            wallGlow.Box(P(i * (wide - 0.4f), 1.13f, 0f), facing, new Vector3(0.4f, 0.06f, PaddockDepth));
         }
         for (float x = -wide + 3; x <= wide - 3; x += 5)
         {
