@@ -97,7 +97,7 @@ sealed class Builder
         Material Hub(string name, Material fallback) => hub.TryGetValue(name, out var m) ? m : fallback;
         Pipe = Hub("HubPipeRed", MakeMaterial(new Color(0.7f, 0.15f, 0.12f), null, 0.3f));
         Rust = Hub("HubPipeRusty", Metal);
-        // Concrete is still our own material here; it is swapped for the hub's only on line 101.
+        // Concrete is still our own material here; it is swapped for the hub's only further down.
         // So Tiles falls back to our Concrete, not the hub panel.
         Tiles = Hub("ReactorTile2 Mat", Concrete);
         HubGlow = Hub("HubLight", Glow);
